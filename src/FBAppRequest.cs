@@ -346,10 +346,14 @@ public class FBAppRequest : MonoBehaviour
 	public void SetAppRequests()
 	{
 		Debug.Log ("SetAppRequests");
+		// A rebuild replaces the panels of the last one.
+		UnsetAppRequests();
 		if (AppRequestsList != null && AppRequestsList.Count > 0) 
 		{
 			ListObj.gameObject.SetActive(true);
 			NoData.SetActive(false);
+			NoData.transform.parent.Find("CheckAll").gameObject.SetActive(true);
+			NoData.transform.parent.Find("Accept").gameObject.SetActive(true);
 			foreach (KeyValuePair<string, FBAppRequest> key in Instance.AppRequestsList) 
 			{
 				FBAppRequest value = key.Value;
