@@ -71,12 +71,11 @@ public static class Program
 		string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 		if (words.Length == 0)
 			return;
-		Transform window = fb.NoData.transform.parent;
 		if (words[0] == "wait")
 			Time.Wait(float.Parse(words[1]));
 		else if (words[0] == "tick")
 		{
-			Toggle toggle = (fb.ListObj.Find("Container").Find(words[1]) ?? window.Find(words[1])).GetComponent<Toggle>();
+			Toggle toggle = (fb.ListObj.Find("Container").Find(words[1]) ?? fb.NoData.transform.parent.Find(words[1])).GetComponent<Toggle>();
 			toggle.isOn = !toggle.isOn;
 		}
 		else

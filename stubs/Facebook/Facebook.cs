@@ -43,6 +43,14 @@ namespace Facebook
 			});
 		}
 
+		// When not logged in, the answer is an error.
+		static bool LoggedOut(FacebookDelegate callback)
+		{
+			if (!IsLoggedIn)
+				Answer(callback, null, "Not logged in");
+			return !IsLoggedIn;
+		}
+
 		// The log-in is remembered between runs, as the SDK keeps its token.
 		public static void Init(InitDelegate onInitComplete, HideUnityDelegate onHideUnity)
 		{
@@ -79,11 +87,8 @@ namespace Facebook
 		public static void AppRequest(string message, OGActionType? actionType = null, string objectId = null, string[] to = null,
 			List<object> filters = null, string data = null, string title = null, FacebookDelegate callback = null)
 		{
-			if (!IsLoggedIn)
-			{
-				Answer(callback, null, "Not logged in");
+			if (LoggedOut(callback))
 				return;
-			}
 			JsonNode graph = Graph();
 			to ??= graph["users"].AsArray()
 				.Where(user => (string)user["id"] != UserId && (filters == null || filters.Contains((bool)user["plays"] ? "app_users" : "app_non_users")))
@@ -109,12 +114,12 @@ namespace Facebook
 
 		public static void API(string query, HttpMethod method, FacebookDelegate callback)
 		{
+			if (LoggedOut(callback))
+				return;
 			JsonNode graph = Graph();
 			JsonArray requests = graph["requests"].AsArray();
 			JsonNode request = requests.FirstOrDefault(r => (string)r["id"] == query);
-			if (!IsLoggedIn)
-				Answer(callback, null, "Not logged in");
-			else if (method == HttpMethod.GET && query.StartsWith("me/apprequests?"))
+			if (method == HttpMethod.GET && query.StartsWith("me/apprequests?"))
 				Answer(callback, JsonSerializer.Serialize(new { data = requests.Where(r => (string)r["to"] == UserId) }));
 			else if (method == HttpMethod.DELETE && request != null)
 			{
@@ -130,11 +135,8 @@ namespace Facebook
 			string picture = "", string mediaSource = "", string actionName = "", string actionLink = "", string reference = "",
 			Dictionary<string, string[]> properties = null, FacebookDelegate callback = null)
 		{
-			if (!IsLoggedIn)
-			{
-				Answer(callback, null, "Not logged in");
+			if (LoggedOut(callback))
 				return;
-			}
 			JsonNode graph = Graph();
 			graph["posts"].AsArray().Add(new JsonObject
 			{
