@@ -170,16 +170,17 @@ public class FBAppRequest : MonoBehaviour
 	private void DeleteRequest(string Id)
 	{
 		Debug.Log("Id: " + Id.ToString());
+		// Each delete keeps the addLife that Accept set for it, so every accepted gift gives its
+		// own life.
+		bool giveLife = addLife;
+		addLife = false;
 		FB.API(Id, HttpMethod.DELETE, (FBResult result) => 	
 			{
 				if (result.Error == null) 
 				{
 					Debug.Log("Successfully Deleted request Id: " + Id);
-					// Accept sets addLife for a received "send" request. The flag is cleared here,
-					// so a successful delete grants one life at most.
-					if(addLife)
+					if(giveLife)
 					{
-						addLife = false;
 						InitScript.Instance.AddLife(1);
 					}
 				} 
@@ -272,7 +273,7 @@ public class FBAppRequest : MonoBehaviour
 		{
 			Debug.Log ("result: " + result.Text);
 			var dict = Json.Deserialize(result.Text) as Dictionary<string, object>;
-			if (dict.ContainsKey ("data")) 
+			if (dict != null && dict.ContainsKey ("data")) 
 			{
 				List<object> data = (List<object>)dict ["data"];
 				foreach (object idObj in data) 
@@ -384,6 +385,7 @@ public class FBAppRequest : MonoBehaviour
 	{
 		if (Instance.selectedFriend.Count > 0 && Instance.AppRequestsList.Count > 0) 
 		{
+			int lives = InitScript.Instance.GetLife();
 			foreach (string reqId in Instance.selectedFriend) 
 			{
 				if (Instance.AppRequestsList.ContainsKey(reqId)) 
@@ -399,14 +401,13 @@ public class FBAppRequest : MonoBehaviour
 						}
 						else if(value.reqActionType == "send")
 						{
-							// A received life is taken only below CapOfLife. At the cap, the
-							// request stays pending.
-							if (InitScript.Instance.GetLife() < InitScript.Instance.CapOfLife) 
+							// A received life is taken only below CapOfLife, counting the lives
+							// taken before it. At the cap, the request stays pending.
+							if (lives < InitScript.Instance.CapOfLife) 
 							{
-								DeleteRequest(value.reqId);
-								// Set after DeleteRequest is called. This still works because the
-								// delete callback runs later, when the response arrives.
+								lives++;
 								addLife = true;
+								DeleteRequest(value.reqId);
 							}
 						}
 					} 
@@ -431,9 +432,8 @@ public class FBAppRequest : MonoBehaviour
 		{
 			WWW www = new WWW("http://graph.facebook.com/" + id + "/picture?width=50&height=50");
 			yield return www;
-			// The 50x50 rect matches the size requested in the URL. The pivot sits at the
-			// bottom-left corner.
-			UserImg.sprite = Sprite.Create(www.texture, new Rect(0, 0, 50, 50), new Vector2(0, 0));
+			// The rect covers the whole picture. The pivot sits at the bottom-left corner.
+			UserImg.sprite = Sprite.Create(www.texture, new Rect(0, 0, www.texture.width, www.texture.height), new Vector2(0, 0));
 			Debug.Log ("done");
 		}
 	}
@@ -545,9 +545,8 @@ public class FBAppRequest : MonoBehaviour
 		{
 			WWW www = new WWW("http://graph.facebook.com/" + id + "/picture?width=70&height=70");
 			yield return www;
-			// The 70x70 rect matches the size requested in the URL. The pivot is centred for the
-			// SpriteRenderer.
-			UserImg.sprite = Sprite.Create(www.texture, new Rect(0, 0, 70, 70), new Vector2(0.5f, 0.5f));
+			// The rect covers the whole picture. The pivot is centred for the SpriteRenderer.
+			UserImg.sprite = Sprite.Create(www.texture, new Rect(0, 0, www.texture.width, www.texture.height), new Vector2(0.5f, 0.5f));
 			Debug.Log ("done");
 		}
 	}

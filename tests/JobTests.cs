@@ -35,6 +35,7 @@ public class JobTests
 	string Requests => string.Join(" ", Graph["requests"].AsArray().Select(r => r["id"] + ">" + r["to"] + ":" + r["action_type"]));
 	Transform Container => fb.ListObj.Find("Container");
 	bool Shown(string name) => fb.NoData.transform.parent.Find(name).gameObject.activeSelf;
+	const string Gifts = "\"requests\":[", Gift = Gifts + "{\"id\":\"12_1\",\"to\":\"1\",\"action_type\":\"send\"},";
 
 	[Fact]
 	public void InitWithRememberedLoginShowsPictureAndPolls()
@@ -168,11 +169,11 @@ public class JobTests
 	}
 
 	[Fact]
-	public void AcceptTakesALifeAndAnswersAnAsk()
+	public void AcceptTakesALifePerGiftAndAnswersAnAsk()
 	{
-		Start();
+		Start(from: Gifts, to: Gift);
 		Run("CallFBLogin", "setAppRequests true", "GetAppRequests", "tick CheckAll", "Accept");
-		Assert.Equal(4, InitScript.Instance.GetLife());
+		Assert.Equal(5, InitScript.Instance.GetLife());
 		Assert.Equal("20_2>2:send", Requests);
 		Assert.Empty(fb.selectedFriend);
 	}
@@ -180,10 +181,10 @@ public class JobTests
 	[Fact]
 	public void AcceptAtTheCapLeavesTheLifePending()
 	{
-		Start();
-		Run("AddLife 9", "CallFBLogin", "setAppRequests true", "GetAppRequests", "tick 10_1", "Accept");
+		Start(from: Gifts, to: Gift);
+		Run("AddLife 1", "CallFBLogin", "setAppRequests true", "GetAppRequests", "tick 10_1", "tick 12_1", "Accept");
 		Assert.Equal(5, InitScript.Instance.GetLife());
-		Assert.StartsWith("10_1", Requests);
+		Assert.StartsWith("12_1", Requests);
 	}
 
 	[Fact]

@@ -166,7 +166,7 @@ namespace UnityEngine
 		public Rect(float x, float y, float width, float height) { }
 	}
 
-	public class Texture2D : Object { }
+	public class Texture2D : Object { public int width, height; }
 
 	public class Sprite : Object
 	{
