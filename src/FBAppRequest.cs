@@ -78,7 +78,7 @@ public class FBAppRequest : MonoBehaviour
 		if (result != null) 
 		{
 			var responseObject = Json.Deserialize(result.Text) as Dictionary<string, object>;
-			object obj = 0;
+			object obj;
 			if (responseObject.TryGetValue ("cancelled", out obj)) 
 			{
 				Debug.Log("Request cancelled");
@@ -113,7 +113,7 @@ public class FBAppRequest : MonoBehaviour
 							if (result != null) 
 							{
 								var responseObject = Json.Deserialize(result.Text) as Dictionary<string, object>;
-								object obj = 0;
+								object obj;
 								if (responseObject.TryGetValue ("cancelled", out obj)) 
 								{
 									Debug.Log("Request cancelled");
@@ -145,7 +145,7 @@ public class FBAppRequest : MonoBehaviour
 							if (result != null) 
 							{
 								var responseObject = Json.Deserialize(result.Text) as Dictionary<string, object>;
-								object obj = 0;
+								object obj;
 								if (responseObject.TryGetValue ("cancelled", out obj)) 
 								{
 									Debug.Log("Request cancelled");
@@ -169,7 +169,7 @@ public class FBAppRequest : MonoBehaviour
 
 	private void DeleteRequest(string Id)
 	{
-		Debug.Log("Id: " + Id.ToString());
+		Debug.Log("Id: " + Id);
 		// Each delete keeps the addLife that Accept set for it, so every accepted gift gives its
 		// own life.
 		bool giveLife = addLife;
@@ -226,7 +226,7 @@ public class FBAppRequest : MonoBehaviour
 		if (result != null) 
 		{
 			var responseObject = Json.Deserialize(result.Text) as Dictionary<string, object>;
-			object obj = 0;
+			object obj;
 			if (responseObject.TryGetValue ("cancelled", out obj)) 
 			{
 				Debug.Log("Request cancelled");
@@ -472,7 +472,7 @@ public class FBAppRequest : MonoBehaviour
 			lastResponse = "Error Response:\n" + result.Error;
 		else if (!FB.IsLoggedIn)
 		{
-			lastResponse = ("Login cancelled by Player");
+			lastResponse = "Login cancelled by Player";
 		}
 		else 
 		{
