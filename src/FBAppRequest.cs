@@ -276,31 +276,31 @@ public class FBAppRequest : MonoBehaviour
 			if (dict != null && dict.ContainsKey ("data")) 
 			{
 				List<object> data = (List<object>)dict ["data"];
-				foreach (object idObj in data) 
+				foreach (object requestObj in data) 
 				{
 					// Used only to hold one request's fields, which is why the private members can
 					// be set here.
 					FBAppRequest appRequestInfo = new FBAppRequest ();
-					Dictionary<string, object> id = (Dictionary<string, object>)idObj;
-					if (id.ContainsKey ("id")) 
+					Dictionary<string, object> request = (Dictionary<string, object>)requestObj;
+					if (request.ContainsKey ("id")) 
 					{
-						appRequestInfo.reqId = (string)id ["id"];
+						appRequestInfo.reqId = (string)request ["id"];
 					}
-					if (id.ContainsKey ("data")) 
+					if (request.ContainsKey ("data")) 
 					{
-						appRequestInfo.reqData =  (string)id ["data"];
+						appRequestInfo.reqData =  (string)request ["data"];
 					}
-					if (id.ContainsKey ("message")) 
+					if (request.ContainsKey ("message")) 
 					{
-						appRequestInfo.reqMessage = (string)id ["message"];
+						appRequestInfo.reqMessage = (string)request ["message"];
 					}
-					if (id.ContainsKey ("action_type")) 
+					if (request.ContainsKey ("action_type")) 
 					{
-						appRequestInfo.reqActionType =  (string)id ["action_type"];
+						appRequestInfo.reqActionType =  (string)request ["action_type"];
 					}
-					if (id.ContainsKey ("from")) 
+					if (request.ContainsKey ("from")) 
 					{
-						Dictionary<string, object> from = (Dictionary<string, object>)id ["from"];
+						Dictionary<string, object> from = (Dictionary<string, object>)request ["from"];
 						if (from.ContainsKey ("id")) 
 						{
 							appRequestInfo.reqFromId = (string)from ["id"];
@@ -310,9 +310,9 @@ public class FBAppRequest : MonoBehaviour
 							appRequestInfo.reqFromName = (string)from ["name"];
 						}
 					}
-					if (id.ContainsKey ("object")) 
+					if (request.ContainsKey ("object")) 
 					{
-						Dictionary<string, object> _object = (Dictionary<string, object>)id ["object"];
+						Dictionary<string, object> _object = (Dictionary<string, object>)request ["object"];
 						if (_object.ContainsKey ("id")) 
 						{
 							appRequestInfo.reqObjectId = (string)_object ["id"];
@@ -355,9 +355,9 @@ public class FBAppRequest : MonoBehaviour
 			NoData.SetActive(false);
 			NoData.transform.parent.Find("CheckAll").gameObject.SetActive(true);
 			NoData.transform.parent.Find("Accept").gameObject.SetActive(true);
-			foreach (KeyValuePair<string, FBAppRequest> key in Instance.AppRequestsList) 
+			foreach (KeyValuePair<string, FBAppRequest> pair in Instance.AppRequestsList) 
 			{
-				FBAppRequest value = key.Value;
+				FBAppRequest value = pair.Value;
 				var g = Instantiate(reqPanel, Vector2.zero, Quaternion.identity) as GameObject;
 				// Each panel is named by its request id, matching the keys of AppRequestsList.
 				g.transform.parent = ListObj.transform.Find("Container");
