@@ -7,7 +7,7 @@ using UnityEngine.UI;
 using Xunit;
 
 // The engine and Facebook stand-ins keep static state: the tests share one class, so they run one at a time.
-public class JobTests
+public class FBAppRequestTests
 {
 	readonly string graphPath = Path.GetTempFileName();
 	readonly StringWriter log = new StringWriter();
@@ -183,7 +183,7 @@ public class JobTests
 	{
 		Start(from: Gifts, to: Gift);
 		Run("AddLife 1", "CallFBLogin", "setAppRequests true", "GetAppRequests", "tick 10_1", "tick 12_1", "Accept");
-		Assert.Equal(5, InitScript.Instance.GetLife());
+		Assert.Equal(InitScript.Instance.CapOfLife, InitScript.Instance.GetLife());
 		Assert.StartsWith("12_1", Requests);
 	}
 
